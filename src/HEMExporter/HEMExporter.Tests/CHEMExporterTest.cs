@@ -192,11 +192,11 @@ namespace HEMExporter.Tests
                 CreateClip("First", ("Body", "blendShape.A", 0, 100)),
                 CreateClip("Second", ("Body", "blendShape.B", 0, 100)),
             });
-            foreach (var name in new[] { "First", "Second" })
+            foreach (var (name, shape) in new[] { ("First", "A"), ("Second", "B") })
             {
                 Assert.Equal(name, ReadName(reader));
                 AssertCounts(reader, 0, 1);
-                AssertTrack(reader, name == "First" ? "A" : "B", 0, 1);
+                AssertTrack(reader, shape, 0, 1);
                 AssertCounts(reader, 0, 0, 0);
             }
             Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
