@@ -130,6 +130,19 @@ namespace HEMExporter.Tests
             AssertTrack(reader, null, 0.5f, relative.X, relative.Y, relative.Z, relative.W);
             AssertCounts(reader, 0, 0, 0, 0);
             Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
+
+            //ボーンリストにないボーンは件数 0 でキーなし
+            var chest = new CHEOGameObject("Chest");
+            var clip = CreateClip("Lost", ("Chest", "m_LocalPosition.x", 0, 1), ("Chest", "m_LocalRotation.w", 0, 1));
+            var target = CreateTarget(new List<IHEMClip> { clip }, null);
+            target.AddChildObject(chest);
+            Assert.True(clip.Create(target, new Dictionary<HELTransform, HEOHumanBodyBones> { { chest.m_Transform, HEOHumanBodyBones.Chest } }));
+            var stream = new MemoryStream();
+            clip.Write(new BinaryWriter(stream), target.GetHEOComponent<IHEOAnimatorComponent>(), null);
+            reader = new BinaryReader(new MemoryStream(stream.ToArray()));
+            Assert.Equal("Lost", ReadName(reader));
+            AssertCounts(reader, 1, (int)HEOHumanBodyBones.Chest, 0, 0, 0, 0, 0, 0);
+            Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
         }
 
         [Fact]
@@ -168,17 +181,22 @@ namespace HEMExporter.Tests
                     ("Prop", "m_LocalScale.y", 0, 3),
                     ("Prop", "m_LocalScale.z", 0, 4),
                     ("Prop", "m_IsActive", 0, 1),
-                    ("Body", "localEulerAnglesRaw.x", 0, 10),
-                    ("Body", "localEulerAnglesRaw.y", 0, 20),
-                    ("Body", "localEulerAnglesRaw.z", 0, 30)
+                    ("Body", "localEulerAnglesRaw.x", 0, 90),
+                    ("Body", "localEulerAnglesRaw.y", 0, 90),
+                    ("Body", "localEulerAnglesRaw.z", 0, 0),
+                    //ルート自身、回転とオイラー角の両方
+                    ("", "m_LocalRotation.w", 0, 1),
+                    ("", "localEulerAnglesRaw.y", 0, 180)
                 ),
             });
             Assert.Equal("Prop", ReadName(reader));
             AssertCounts(reader, 0, 0, 1);
             AssertTrack(reader, "Prop", 0, 1, 2, 3);
-            AssertCounts(reader, 2);
+            AssertCounts(reader, 3);
             AssertTrack(reader, "Prop", 0, 0.5f, 0.5f, 0.5f, -0.5f);
-            AssertTrack(reader, "Body", 0, 10, 20, 30, 0);
+            AssertTrack(reader, "", 0, 0, 1, 0, 0);
+            //Y 軸 90 度、X 軸 90 度の順
+            AssertTrack(reader, "Body", 0, 0.5f, 0.5f, -0.5f, 0.5f);
             AssertCounts(reader, 1);
             AssertTrack(reader, "Prop", 0, 2, 3, 4);
             Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
@@ -223,9 +241,13 @@ namespace HEMExporter.Tests
             var info = new CHEOInfoComponent();
             info.m_BlendShapeTransNameTable.Add(new CHEOBlendShapeTransName("Smile", null));
             var face = CreateClip("Face", ("Body", "blendShape.Smile", 0, 50));
-            Export(CreateTarget(new List<IHEMClip> { face }, info), fileName, out errors, out logs);
+            Assert.False(Export(CreateTarget(new List<IHEMClip> { face }, info), fileName, out errors, out logs));
             Assert.Equal(HELResult.HEL_ST_CREATE_ERROR, errors.Single().m_Result);
             Assert.Empty(logs);
+            //作れないファイル
+            move = CreateClip("Move", ("Hips", "m_LocalPosition.x", 0, 1));
+            Assert.False(Export(CreateTarget(new List<IHEMClip> { move }, null), Path.Combine(fileName, "x.hem"), out errors, out logs));
+            Assert.Equal(HELResult.HEL_ST_CREATE_ERROR, errors.Single().m_Result);
             //成功
             move = CreateClip("Move", ("Hips", "m_LocalPosition.x", 0, 1));
             Assert.True(Export(CreateTarget(new List<IHEMClip> { move }, null), fileName, out errors, out logs));

@@ -187,7 +187,7 @@ namespace HEMExporter.HEM
                 var rotateTable = genericRotateChart[vec.Key];
                 foreach (var v in vec.Value)
                 {
-                    rotateTable.Add(v.Key, new Quaternion(v.Value, 0));
+                    rotateTable[v.Key] = Quaternion.CreateFromYawPitchRoll(v.Value.Y * MathF.PI / 180, v.Value.X * MathF.PI / 180, v.Value.Z * MathF.PI / 180);
                 }
             }
 
@@ -324,7 +324,7 @@ namespace HEMExporter.HEM
         static private HELTransform GetFromPath(CHEOGameObject self, string path)
         {
             var t = self;
-            var pathList = path.Split('/');
+            var pathList = path == "" ? new string[0] : path.Split('/');
             for (int i = 0; i < pathList.Length; i++)
             {
                 t = GetChildByName(t, pathList[i]);
@@ -364,20 +364,18 @@ namespace HEMExporter.HEM
                 if (HumanoidPosTable.ContainsKey(bone))
                 {
                     var chart = HumanoidPosTable[bone];
-                    writer.Write(chart.Count);
-                    if (!boneList.ContainsKey(bone)) continue;
-                    var transform = boneList[bone].m_Transform;
-                    if (transform == null)
+                    var transform = boneList.ContainsKey(bone) ? boneList[bone].m_Transform : null;
+                    writer.Write(transform != null ? chart.Count : 0);
+                    if (transform != null)
                     {
-                        continue;
-                    }
-                    foreach (var v2 in chart)
-                    {
-                        writer.Write(v2.Key);
-                        var localPos = Vector3.Transform(v2.Value - transform.localPosition, Quaternion.Inverse(transform.localRotation));
-                        writer.Write(localPos.X);
-                        writer.Write(localPos.Y);
-                        writer.Write(localPos.Z);
+                        foreach (var v2 in chart)
+                        {
+                            writer.Write(v2.Key);
+                            var localPos = Vector3.Transform(v2.Value - transform.localPosition, Quaternion.Inverse(transform.localRotation));
+                            writer.Write(localPos.X);
+                            writer.Write(localPos.Y);
+                            writer.Write(localPos.Z);
+                        }
                     }
                 }
                 else
@@ -389,7 +387,7 @@ namespace HEMExporter.HEM
                 if (HumanoidRotateTable.ContainsKey(bone))
                 {
                     var chart = HumanoidRotateTable[bone];
-                    writer.Write(chart.Count);
+                    writer.Write(boneList.ContainsKey(bone) && boneList[bone].m_Transform != null ? chart.Count : 0);
                     if (boneList.ContainsKey(bone))
                     {
                         var transform = boneList[bone].m_Transform;

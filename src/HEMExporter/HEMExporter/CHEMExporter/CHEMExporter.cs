@@ -73,8 +73,9 @@ namespace HEMExporter
             if (ExportClip(HEMClipList, targetAnimator, fileName, targetInfo))
             {
                 Log.OutPut(HELResult.HEL_ST_OK, "Exported", fileName, "Exported");
+                return true;
             }
-            return true;
+            return false;
         }
 
         static private bool ExportClip
@@ -85,9 +86,10 @@ namespace HEMExporter
             IHEOInfoComponent heoInfo
         )
         {
-            var writer = new BinaryWriter(new FileStream(fileName, FileMode.Create));
+            BinaryWriter writer = null;
             try
             {
+                writer = new BinaryWriter(new FileStream(fileName, FileMode.Create));
                 //概要
                 writer.Write("HEM".ToCharArray());
                 writer.Write('\0');
@@ -103,7 +105,7 @@ namespace HEMExporter
             catch (Exception e)
             {
                 Log.OutPutError(HELResult.HEL_ST_CREATE_ERROR, "", e.Message, e.Message);
-                writer.Close();
+                writer?.Close();
                 return false;
             }
 
