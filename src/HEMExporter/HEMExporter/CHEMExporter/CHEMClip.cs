@@ -305,9 +305,9 @@ namespace HEMExporter.HEM
         static private int GetElementType(string propertyName)
         {
             if (propertyName.IndexOf("blendShape.") == 0) { return 0; }
-            int dotCount = propertyName.IndexOf('.');
-            if (dotCount == -1) { return -1; }
-            string str = propertyName.Substring(dotCount + 1);
+            int dotIndex = propertyName.IndexOf('.');
+            if (dotIndex == -1) { return -1; }
+            string str = propertyName.Substring(dotIndex + 1);
             if (str == "x") { return 0; }
             if (str == "y") { return 1; }
             if (str == "z") { return 2; }
