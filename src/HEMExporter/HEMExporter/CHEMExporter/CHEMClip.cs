@@ -113,11 +113,11 @@ namespace HEMExporter.HEM
                         {
                             keyframeTable.Add(curveKeyframe.time, Quaternion.Identity);
                         }
-                        var v2 = keyframeTable[curveKeyframe.time];
-                        if (elementType == 0) { keyframeTable[curveKeyframe.time] = new Quaternion(curveKeyframe.value, v2.Y, v2.Z, v2.W); }
-                        else if (elementType == 1) { keyframeTable[curveKeyframe.time] = new Quaternion(v2.X, curveKeyframe.value, v2.Z, v2.W); }
-                        else if (elementType == 2) { keyframeTable[curveKeyframe.time] = new Quaternion(v2.X, v2.Y, curveKeyframe.value, v2.W); }
-                        else { keyframeTable[curveKeyframe.time] = new Quaternion(v2.X, v2.Y, v2.Z, curveKeyframe.value); }
+                        var rot = keyframeTable[curveKeyframe.time];
+                        if (elementType == 0) { keyframeTable[curveKeyframe.time] = new Quaternion(curveKeyframe.value, rot.Y, rot.Z, rot.W); }
+                        else if (elementType == 1) { keyframeTable[curveKeyframe.time] = new Quaternion(rot.X, curveKeyframe.value, rot.Z, rot.W); }
+                        else if (elementType == 2) { keyframeTable[curveKeyframe.time] = new Quaternion(rot.X, rot.Y, curveKeyframe.value, rot.W); }
+                        else { keyframeTable[curveKeyframe.time] = new Quaternion(rot.X, rot.Y, rot.Z, curveKeyframe.value); }
                     }
                 }
                 //オイラー角
