@@ -178,14 +178,14 @@ namespace HEMExporter.HEM
                     }
                 }
             }
-            foreach (var vec in genericEulerChart)
+            foreach (var pathChart in genericEulerChart)
             {
-                if (!genericRotateChart.ContainsKey(vec.Key))
+                if (!genericRotateChart.ContainsKey(pathChart.Key))
                 {
-                    genericRotateChart.Add(vec.Key, new SortedDictionary<float, Quaternion>());
+                    genericRotateChart.Add(pathChart.Key, new SortedDictionary<float, Quaternion>());
                 }
-                var rotateTable = genericRotateChart[vec.Key];
-                foreach (var v in vec.Value)
+                var rotateTable = genericRotateChart[pathChart.Key];
+                foreach (var v in pathChart.Value)
                 {
                     rotateTable[v.Key] = Quaternion.CreateFromYawPitchRoll(v.Value.Y * MathF.PI / 180, v.Value.X * MathF.PI / 180, v.Value.Z * MathF.PI / 180);
                 }
