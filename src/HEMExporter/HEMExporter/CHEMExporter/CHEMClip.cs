@@ -396,8 +396,7 @@ namespace HEMExporter.HEM
                             foreach (var v2 in chart)
                             {
                                 writer.Write(v2.Key);
-                                var localRot = v2.Value;
-                                localRot = Quaternion.Inverse(transform.localRotation) * localRot;
+                                var localRot = Quaternion.Inverse(transform.localRotation) * v2.Value;
                                 writer.Write(localRot.X);
                                 writer.Write(localRot.Y);
                                 writer.Write(localRot.Z);
