@@ -336,8 +336,8 @@ namespace HEMExporter.HEM
         {
             if (self == null || childName == null) { return null; }
 
-            var go = self.GetChildObjectList();
-            foreach (var v in go)
+            var childList = self.GetChildObjectList();
+            foreach (var v in childList)
             {
                 if (v == null) continue;
                 if (v.m_Name == childName) { return v; }
