@@ -387,21 +387,18 @@ namespace HEMExporter.HEM
                 if (HumanoidRotateTable.ContainsKey(bone))
                 {
                     var chart = HumanoidRotateTable[bone];
-                    writer.Write(boneList.ContainsKey(bone) && boneList[bone].m_Transform != null ? chart.Count : 0);
-                    if (boneList.ContainsKey(bone))
+                    var transform = boneList.ContainsKey(bone) ? boneList[bone].m_Transform : null;
+                    writer.Write(transform != null ? chart.Count : 0);
+                    if (transform != null)
                     {
-                        var transform = boneList[bone].m_Transform;
-                        if (transform != null)
+                        foreach (var v2 in chart)
                         {
-                            foreach (var v2 in chart)
-                            {
-                                writer.Write(v2.Key);
-                                var localRot = Quaternion.Inverse(transform.localRotation) * v2.Value;
-                                writer.Write(localRot.X);
-                                writer.Write(localRot.Y);
-                                writer.Write(localRot.Z);
-                                writer.Write(localRot.W);
-                            }
+                            writer.Write(v2.Key);
+                            var localRot = Quaternion.Inverse(transform.localRotation) * v2.Value;
+                            writer.Write(localRot.X);
+                            writer.Write(localRot.Y);
+                            writer.Write(localRot.Z);
+                            writer.Write(localRot.W);
                         }
                     }
                 }
